@@ -10,6 +10,7 @@
 using UnityEngine;
 using UnityEngine.UI;
 using SwarmKit.Services;
+using Random = UnityEngine.Random;
 namespace SwarmKit.MenuFx.Services {
 /// <summary>
 

@@ -7,6 +7,7 @@
  * anything.
  */
 using UnityEngine;
+using Random = UnityEngine.Random;
 using UnityEngine.UI;
 using System.Collections.Generic;
 using System.Linq;
