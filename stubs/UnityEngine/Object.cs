@@ -12,15 +12,16 @@ namespace UnityEngine
 
     public class Object : Il2CppObjectBase
     {
-        private static readonly List<Object> Live = new();
+        private static readonly LinkedList<Object> Live = new();
         private static int _nextId;
         private readonly int _id = ++_nextId;
+        private readonly LinkedListNode<Object> _node;
         private bool _destroyed;
 
         public string name { get; set; } = "";
         public HideFlags hideFlags { get; set; }
 
-        public Object() => Live.Add(this);
+        public Object() => _node = Live.AddLast(this);
 
         public int GetInstanceID() => _id;
 
@@ -29,18 +30,21 @@ namespace UnityEngine
         {
             if (obj is null || obj._destroyed) return;
             obj._destroyed = true;
-            Live.Remove(obj);
+            Live.Remove(obj._node);
             obj.OnDestroyed();
         }
 
         private protected virtual void OnDestroyed() { }
 
         public static T FindObjectOfType<T>(bool includeInactive = false) where T : Object =>
-            FindObjectsOfType<T>(includeInactive).FirstOrDefault();
+            Query<T>(includeInactive).FirstOrDefault();
+
+        public static T[] FindObjectsOfType<T>(bool includeInactive = false) where T : Object =>
+            Query<T>(includeInactive).ToArray();
 
         /// <summary>Live objects of the type; components of inactive GameObjects only when asked.</summary>
-        public static T[] FindObjectsOfType<T>(bool includeInactive = false) where T : Object =>
-            Live.OfType<T>().Where(o => includeInactive || o is not Component c || c.gameObject.activeInHierarchy).ToArray();
+        private static IEnumerable<T> Query<T>(bool includeInactive) where T : Object =>
+            Live.OfType<T>().Where(o => includeInactive || o is not Component c || c.gameObject.activeInHierarchy);
 
         internal static T[] All<T>() where T : Object => Live.OfType<T>().ToArray();
 
@@ -66,7 +70,7 @@ namespace UnityEngine
 
     public sealed class GameObject : Object
     {
-        private readonly List<Component> _components = new();
+        internal readonly List<Component> Components = new();
         private bool _active = true;
 
         public GameObject(string name, params Type[] components)
@@ -93,7 +97,7 @@ namespace UnityEngine
             if (component is RectTransform rect && transform is not RectTransform)
             {
                 rect.Adopt(transform);
-                _components.Remove(transform);
+                Components.Remove(transform);
                 Object.Destroy(transform);
                 transform = rect;
             }
@@ -105,10 +109,10 @@ namespace UnityEngine
         {
             component.gameObject = this;
             component.name = name;
-            _components.Add(component);
+            Components.Add(component);
         }
 
-        public T GetComponent<T>() where T : class => _components.OfType<T>().FirstOrDefault();
+        public T GetComponent<T>() where T : class => Components.OfType<T>().FirstOrDefault();
 
         public T[] GetComponentsInChildren<T>(bool includeInactive = false) where T : class
         {
@@ -120,7 +124,7 @@ namespace UnityEngine
         private static void Collect<T>(GameObject go, List<T> found, bool includeInactive) where T : class
         {
             if (!includeInactive && !go.activeInHierarchy) return;
-            found.AddRange(go._components.OfType<T>());
+            found.AddRange(go.Components.OfType<T>());
             foreach (var child in go.transform.Children.ToArray()) Collect(child.gameObject, found, includeInactive);
         }
 
@@ -128,13 +132,14 @@ namespace UnityEngine
         {
             foreach (var child in transform.Children.ToArray()) Destroy(child.gameObject);
             transform.SetParent(null);
-            foreach (var component in _components) Destroy(component);
+            foreach (var component in Components.ToArray()) Destroy(component);
         }
     }
 
     public class Component : Object
     {
         public GameObject gameObject { get; internal set; }
+        private protected override void OnDestroyed() => gameObject?.Components.Remove(this);
         public Transform transform => gameObject.transform;
         public T GetComponent<T>() where T : class => gameObject.GetComponent<T>();
         public T[] GetComponentsInChildren<T>(bool includeInactive = false) where T : class =>
