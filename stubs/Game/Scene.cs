@@ -119,6 +119,7 @@ namespace Il2CppContent.Host
             LevelUpParticles.MaxParticles = 100;
             LevelUpParticles.emissionRate = 30f;
             var panel = Child(levelUp.transform, "Panel");
+            Stretch(panel);
             Child(panel.transform, "Title");
             LevelUp.cards = Child(panel.transform, "Cards").transform;
             RarityBackgrounds = Enum.GetNames<GearSo.Rarity>().Select(r => Placeholder(r.ToLowerInvariant() + "_container")).ToArray();
@@ -132,7 +133,9 @@ namespace Il2CppContent.Host
             var glitchParticles = Child(glitch.transform, "Particles").AddComponent<ParticleSystem>();
             glitchParticles.MaxParticles = 100;
             glitchParticles.emissionRate = 30f;
-            Glitch.newContent = Child(Child(glitch.transform, "Panel").transform, "NewContent");
+            var glitchPanel = Child(glitch.transform, "Panel");
+            Stretch(glitchPanel);
+            Glitch.newContent = Child(glitchPanel.transform, "NewContent");
 
             Chest = Child(root, "ChestWidget", false).AddComponent<ChestWidget>();
 
