@@ -181,6 +181,7 @@ public class JobTests
         run.Scene.JoinCoop(1);
         run.Scene.ReceiveItemRpc(ItemSo.ItemBehaviour.Velocity, 1);
         run.Scene.GiveItem(ItemSo.ItemBehaviour.Freeze);
+        Assert.Equal(1, run.Count("objet Freeze ramassé"));
         run.Scene.ReceiveItemRpc(ItemSo.ItemBehaviour.Freeze, 1);
         run.Scene.ReceiveItemRpc(ItemSo.ItemBehaviour.Burn, 2);
         run.Scene.LocalCoop.SetItemActive(ItemSo.ItemBehaviour.Poison, true);
@@ -219,6 +220,7 @@ public class JobTests
         using var run = new ModRun();
         run.Scene.GiveItem(ItemSo.ItemBehaviour.Burn, 10f);
         run.Scene.Frame();
+        Assert.Single(ModRun.Pieces(Pickups, "Aura Burn"));
         run.Scene.StartRun();
         Assert.Empty(ModRun.Pieces(Pickups, "Aura Burn"));
         Assert.NotNull(ModRun.Layer("Éclairs"));
