@@ -46,7 +46,6 @@ namespace UnityEngine
 
         public static Vector3 one => new(1f, 1f, 1f);
         public static Vector3 operator +(Vector3 a, Vector3 b) => new(a.x + b.x, a.y + b.y, a.z + b.z);
-        public static Vector3 operator -(Vector3 a, Vector3 b) => new(a.x - b.x, a.y - b.y, a.z - b.z);
         public override string ToString() => $"({x:0.##}, {y:0.##}, {z:0.##})";
     }
 
