@@ -77,6 +77,15 @@ namespace Il2CppContent.Host
             return asset;
         }
 
+        /// <summary>A pickup asset with its name and, when given, a blank placeholder sprite.</summary>
+        private T Pickup<T>(string name, string sprite = null) where T : PickupSo, new()
+        {
+            var pickup = Asset<T>(name);
+            pickup.pickupName = name;
+            if (sprite != null) pickup.sprite = Placeholder(sprite);
+            return pickup;
+        }
+
         private Sprite Placeholder(string name)
         {
             var sprite = Sprite.Create(new Texture2D(64, 64, TextureFormat.RGBA32, false), new Rect(0f, 0f, 64f, 64f),
@@ -158,27 +167,21 @@ namespace Il2CppContent.Host
             Pickups = Asset<PickupDb>("PickupDb");
             Pickups.itemPickups = new Il2CppReferenceArray<ItemSo>(Enum.GetValues<ItemSo.ItemBehaviour>().Select(b =>
             {
-                var item = Asset<ItemSo>(b.ToString());
-                item.pickupName = b.ToString();
+                var item = Pickup<ItemSo>(b.ToString(), "item_" + b.ToString().ToLowerInvariant());
                 item.itemBehaviour = b;
                 item.Duration = b == ItemSo.ItemBehaviour.Invulnerability ? 6f : 8f;
-                item.sprite = Placeholder("item_" + b.ToString().ToLowerInvariant());
                 return item;
             }).ToArray());
             Pickups.currencyPickups = new Il2CppReferenceArray<CurrencySo>(new[] { 25, 1, 5 }.Select(amount =>
             {
-                var coin = Asset<CurrencySo>("Pansun " + amount);
-                coin.pickupName = "Pansun " + amount;
+                var coin = Pickup<CurrencySo>("Pansun " + amount, "pansun_" + amount);
                 coin.amount = amount;
-                coin.sprite = Placeholder("pansun_" + amount);
                 return coin;
             }).ToArray());
             Pickups.experiencePickups = new Il2CppReferenceArray<ExperienceSo>(new[] { 1, 10 }.Select(amount =>
             {
-                var xp = Asset<ExperienceSo>("XP " + amount);
-                xp.pickupName = "XP " + amount;
+                var xp = Pickup<ExperienceSo>("XP " + amount, "xp_" + amount);
                 xp.amount = amount;
-                xp.sprite = Placeholder("xp_" + amount);
                 return xp;
             }).ToArray());
             var pings = Asset<PingDb>("PingDb");
@@ -254,8 +257,7 @@ namespace Il2CppContent.Host
 
         public void OpenChest(int maxPansuns)
         {
-            var chest = Asset<ChestSo>("Chest");
-            chest.pickupName = "Chest";
+            var chest = Pickup<ChestSo>("Chest");
             chest.maxPansuns = maxPansuns;
             Chest.Open(chest);
         }
