@@ -366,7 +366,8 @@ internal sealed class OrbBurst
         // The fountain style instead multiplies the rate by the number of firing slots, and keeps
         // spawning until the last row's window closes, which can be later than _duration.
         if (fountain) alive = ActiveFountains(now - _start, null);
-        if (alive > 0 && _settings.PerSecond > 0)
+        // Scanning and the summary go on past a short first duration, as later cards can extend it.
+        if ((alive > 0 || !_described) && _settings.PerSecond > 0)
         {
             // Keeps following the cards for as long as their animation lasts :
             // the deal is revealed one card at a time, and those at the end are

@@ -301,7 +301,7 @@ namespace SwarmKit.MenuFx.Services
                     break;
 
                 case PickupKind.AllTech:
-                    _lightning.Strike(RootTransform, _area, Count(10), RingSpin);
+                    _lightning.Strike(RootTransform, _area, Count(10), Mathf.Sqrt(Intensity));
                     Emit(FxSprites.Disc(), color, Vector2.zero, Vector2.zero, Square(160f, 160f), 0.3f, fadeFrom: 0f, grow: 2400f);
                     break;
             }

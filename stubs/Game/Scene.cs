@@ -228,24 +228,27 @@ namespace Il2CppContent.Host
         {
             foreach (var card in Enumerable.Range(0, LevelUp.cards.childCount).Select(LevelUp.cards.GetChild).ToArray())
                 Object.Destroy(card.gameObject);
-            for (int i = 0; i < rarities.Length; i++)
-            {
-                var card = Child(LevelUp.cards, "Card " + (i + 1));
-                if (rarities[i] is not GearSo.Rarity rarity)
-                {
-                    card.AddComponent<LevelUpElement>();
-                    continue;
-                }
-                var gear = card.AddComponent<GearElement>();
-                (gear.commonContainer, gear.uncommonContainer, gear.rareContainer, gear.epicContainer) =
-                    (RarityBackgrounds[0], RarityBackgrounds[1], RarityBackgrounds[2], RarityBackgrounds[3]);
-                (gear.commonHoverContainer, gear.uncommonHoverContainer, gear.rareHoverContainer, gear.epicHoverContainer) =
-                    (RarityHoverBackgrounds[0], RarityHoverBackgrounds[1], RarityHoverBackgrounds[2], RarityHoverBackgrounds[3]);
-                gear.elementBackground = Child(card.transform, "Background").AddComponent<Image>();
-                gear.elementBackground.sprite = RarityBackgrounds[(int)rarity];
-                gear.PerkModel = new PerkModel { PerkSo = Gear, Level = Gear.rarityLevels[(int)rarity] };
-            }
+            foreach (var rarity in rarities) DealCard(rarity);
             LevelUp.Show();
+        }
+
+        /// <summary>Adds one card to the level-up menu, as the game's deal animation does after Show.</summary>
+        public void DealCard(GearSo.Rarity? dealt)
+        {
+            var card = Child(LevelUp.cards, "Card " + (LevelUp.cards.childCount + 1));
+            if (dealt is not GearSo.Rarity rarity)
+            {
+                card.AddComponent<LevelUpElement>();
+                return;
+            }
+            var gear = card.AddComponent<GearElement>();
+            (gear.commonContainer, gear.uncommonContainer, gear.rareContainer, gear.epicContainer) =
+                (RarityBackgrounds[0], RarityBackgrounds[1], RarityBackgrounds[2], RarityBackgrounds[3]);
+            (gear.commonHoverContainer, gear.uncommonHoverContainer, gear.rareHoverContainer, gear.epicHoverContainer) =
+                (RarityHoverBackgrounds[0], RarityHoverBackgrounds[1], RarityHoverBackgrounds[2], RarityHoverBackgrounds[3]);
+            gear.elementBackground = Child(card.transform, "Background").AddComponent<Image>();
+            gear.elementBackground.sprite = RarityBackgrounds[(int)rarity];
+            gear.PerkModel = new PerkModel { PerkSo = Gear, Level = Gear.rarityLevels[(int)rarity] };
         }
 
         /// <summary>Shows the glitch menu, then puts its cards under newContent as the game does.</summary>

@@ -77,6 +77,14 @@ public class JobTests
             Assert.Equivalent(expected, tints, strict: true);
             Assert.Contains("gerbe de 3 s (1 Common, 1 Rare, 1 Epic)", run.Log);
         }
+        using (var run = new ModRun())
+        {
+            run.Scene.ShowLevelUp(GearSo.Rarity.Common);
+            run.Scene.Wait(0.6f);
+            run.Scene.DealCard(GearSo.Rarity.Epic);
+            run.Scene.Wait(0.6f);
+            Assert.Contains("gerbe de 2 s (1 Common, 1 Epic)", run.Log);
+        }
         using (var run = new ModRun("LevelUpCubes = false\n"))
         {
             run.Scene.ShowLevelUp(GearSo.Rarity.Rare);
