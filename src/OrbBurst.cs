@@ -132,7 +132,6 @@ internal sealed class OrbBurst
     }
 
     /// <summary>Launches the burst for this card set, and returns the layer place for the log.</summary>
-    //## £orb-fire ## Fires the rain of orbs or the cubes, timed per card rarity; returns the layer's place for the log. ● ok
     internal string Fire(Transform cards, OrbSettings settings)
     {
         // A zero or negative rate returns before any layer is created, so no later Tick has
@@ -165,8 +164,7 @@ internal sealed class OrbBurst
         return place;
     }
 
-    /// <summary>Reads the current cards' rarities and computes the burst over them. ● ok</summary>
-    //## £orb-scan ## Reads the card rarities and computes the burst duration from the per-rarity table. ● ok
+    /// <summary>Reads the current cards' rarities and computes the burst over them.</summary>
     private void Scan()
     {
         var rarities = CardRarity.Read(_cards);
@@ -193,8 +191,7 @@ internal sealed class OrbBurst
             .Select(g => $"{g.Count()} {g.Key}"));
     }
 
-    /// <summary>Puts the layer below the card group but above their animation layer. ● ok</summary>
-    //## £orb-place ## Static helper that finds the layer's sorting place within the card group. ● ok
+    /// <summary>Puts the layer below the card group but above their animation layer.</summary>
     internal static string Place(Transform layer, Transform cards)
     {
         // The `!cards` test also catches a card group that Unity has already destroyed.
@@ -228,7 +225,6 @@ internal sealed class OrbBurst
         return $"sous « {panel.name} », avant « {cards.name} » ({at}/{panel.childCount}){where}";
     }
 
-    //## £orb-spawn ## Reuses a free slot of the pools or creates a new one, then launches it. ● ok
     private void Spawn()
     {
         // Linear search for the first hidden orb, so the pool grows only when every orb is still
@@ -253,8 +249,7 @@ internal sealed class OrbBurst
         Launch(orb);
     }
 
-    /// <summary>Resets one orb's motion, sprite and colours before showing it. ● ok</summary>
-    //## £orb-launch ## Resets an orb's motion, sprite and colours before showing it. ● ok
+    /// <summary>Resets one orb's motion, sprite and colours before showing it.</summary>
     private void Launch(Orb orb)
     {
         // Started from anywhere in the area.
@@ -309,8 +304,7 @@ internal sealed class OrbBurst
 
     /// <summary>Launches the orb as a chest shot upwards from one of the active fountain
     /// slots, with a little dispersion around its tilt, and a tint and halo per colour
-    /// family (none for the normal slots, gold for Luma, purple for Umbra). ● ok</summary>
-    //## £orb-fountain ## Launches an orb as one of the chests shooting from its open mouth. ● ok
+    /// family (none for the normal slots, gold for Luma, purple for Umbra).</summary>
     private void LaunchFountain(Orb orb)
     {
         // Reads the slots firing at the current age, so new chests follow the row schedule.
@@ -345,8 +339,7 @@ internal sealed class OrbBurst
         orb.Show(true);
     }
 
-    /// <summary>Grows, moves and fades the active orbs, and launches new ones while the deal lasts. ● ok</summary>
-    //## £orb-tick ## Grows, moves and fades the live orbs each frame; keeps launching while the deal lasts. ● ok
+    /// <summary>Grows, moves and fades the active orbs, and launches new ones while the deal lasts.</summary>
     internal void Tick()
     {
         if (_root == null || !_root)
@@ -424,7 +417,6 @@ internal sealed class OrbBurst
         _orbs.Clear();
     }
 
-    //## £orb-root ## Creates or returns the layer canvas of the burst, stretched over the panel. ● ok
     /// <summary>The layer canvas, created on the first burst of the session. Sorting is decided
     /// by the parent in Fire, once the cards are known.</summary>
     private GameObject Root()
@@ -442,7 +434,6 @@ internal sealed class OrbBurst
         return _root;
     }
 
-    //## £orb-sprite ## Returns the cached orb sprite, or asks the game's PickupDb once. ● ok
     /// <summary>The sprite of the game's largest experience pickup, with a soft disc as
     /// the fallback.</summary>
     private Sprite OrbSprite()
@@ -471,7 +462,6 @@ internal sealed class OrbBurst
         return _sprite = _disc ?? (_disc = SoftDisc());
     }
 
-    //## £orb-disc ## Builds a soft-edged white disc sprite in code as the fallback orb. ● ok
     /// <summary>A white disc that is solid in the middle and fades out towards its edge :
     /// round and filling its square.</summary>
     internal static Sprite SoftDisc()
