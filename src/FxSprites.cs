@@ -95,7 +95,7 @@ internal static class FxSprites
             }
             // Outside every feather only a faint fringe remains close to a stroke.
             if (!covered)
-                return aa <= 0f ? (Color?)null : new Color(1f, 1f, 1f, 0.3f * aa * aa);
+                return aa <= 0f ? null : new Color(1f, 1f, 1f, 0.3f * aa * aa);
 
             // Brighter on one side of the centreline, darker towards the feather's edge.
             float shade = 0.91f + 0.09f * MathF.Max(-1f, MathF.Min(1f, side));
@@ -167,11 +167,11 @@ internal static class FxSprites
                 : 0.45f * Mathf.Pow(Mathf.Clamp01(1f - (p.x + 0.35f) / 1.25f), 0.8f);
             // Both branches give 0.45 at x = -0.35, and the taper reaches zero at x = 0.9, so
             // everything ahead of that is empty.
-            if (r <= 0f) return (Color?)null;
+            if (r <= 0f) return null;
             // Opaque across the inner three quarters of the half width, fading over the outer
             // quarter.
             float a = Mathf.Clamp01((1f - Mathf.Abs(p.y) / r) * 4f);
-            return a <= 0f ? (Color?)null : new Color(1f, 1f, 1f, a);
+            return a <= 0f ? null : new Color(1f, 1f, 1f, a);
         }, 64);
     }
 
@@ -184,7 +184,7 @@ internal static class FxSprites
             // Swapping Aperture's arguments gives the vertical arm; the brightest of the two arms
             // and the core wins.
             float b = Math.Max(Math.Max(Aperture(p.x, p.y), Aperture(p.y, p.x)), a);
-            return b <= 0f ? (Color?)null : new Color(1f, 1f, 1f, b);
+            return b <= 0f ? null : new Color(1f, 1f, 1f, b);
         }, 64);
     }
 
@@ -199,7 +199,7 @@ internal static class FxSprites
             // and the alpha on the centreline is 0.5.
             float across = Mathf.Clamp01(1f - Mathf.Abs(p.y) / (26f * along + 2f));
             float a = along * across * across;
-            return a <= 0f ? (Color?)null : new Color(1f, 1f, 1f, a);
+            return a <= 0f ? null : new Color(1f, 1f, 1f, a);
         }, 64);
     }
 
@@ -219,7 +219,7 @@ internal static class FxSprites
         return _ring ??= ChestSprites.Draw(p =>
         {
             float rr = p.magnitude;
-            if (rr > 29f) return (Color?)null;
+            if (rr > 29f) return null;
             // The ring peaks at radius 25 and falls to zero at 21 and 29; the 0.15 floor fills the
             // disc inside it and out to 29.
             float a = Mathf.Max(Mathf.Clamp01(1f - Mathf.Abs(rr - 25f) / 4f), 0.15f);
@@ -244,7 +244,7 @@ internal static class FxSprites
             float e = Mathf.Min(Below(p, a, b), Mathf.Min(Below(p, b, c), Below(p, c, a)));
             // This leaves a one-unit soft edge outside, where alpha climbs from 0 at e = -1 to
             // full at e = 0.
-            if (e < -1f) return (Color?)null;
+            if (e < -1f) return null;
             // Within 3 units of an edge the rim is white and opaque; deeper in, it is 0.7 grey at
             // 0.55 alpha.
             float rim = e < 3f ? 1f : 0.7f;
@@ -261,7 +261,7 @@ internal static class FxSprites
             float d = Mathf.Min(32f - Mathf.Abs(p.x), 32f - Mathf.Abs(p.y)) / 32f;
             // Clear further than 40 per cent in; d = 0.2 gives a = 0.5 and alpha 0.5^1.5 ≈ 0.35.
             float a = Mathf.Clamp01(1f - d / 0.4f);
-            return a <= 0f ? (Color?)null : new Color(1f, 1f, 1f, Mathf.Pow(a, 1.5f));
+            return a <= 0f ? null : new Color(1f, 1f, 1f, Mathf.Pow(a, 1.5f));
         }, 64);
     }
 

@@ -470,7 +470,7 @@ internal sealed class OrbBurst
         const int S = 64;
         // Hidden and not saved with the scene, so the texture outlives scene changes.
         var tex = new Texture2D(S, S, TextureFormat.RGBA32, false) { hideFlags = HideFlags.HideAndDontSave };
-        var pixels = new Color[S * (int)S];
+        var pixels = new Color[S * S];
         for (var y = 0; y < S; y++)
             for (var x = 0; x < S; x++)
             {
