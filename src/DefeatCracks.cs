@@ -259,12 +259,11 @@ internal sealed class DefeatCracks {
 
     void Add(Vector2 from, Vector2 to, float dist, float width) {
         var delta = to - from;
-        const float rad2deg = 180f / Mathf.PI;
         // The line uses the shared gradient texture, so the colour argument here is ignored.
-        var line = Bar(from, Mathf.Atan2(delta.y, delta.x) * rad2deg, width, Color.white, true);
+        var line = Bar(from, Mathf.Atan2(delta.y, delta.x) * Mathf.Rad2Deg, width, Color.white, true);
         // Ombre sombre en dessous (profondeur de la lézarde), à la même cadence.
         _segments.Add(new Segment {
-            Shadow = Bar(from, Mathf.Atan2(delta.y, delta.x) * rad2deg, width + 4f, new Color(0.12f, 0f, 0.02f, VeilAlpha), false),
+            Shadow = Bar(from, Mathf.Atan2(delta.y, delta.x) * Mathf.Rad2Deg, width + 4f, new Color(0.12f, 0f, 0.02f, VeilAlpha), false),
             Line = line,
             LineImage = line.GetComponent<RawImage>(),
             Length = delta.magnitude,

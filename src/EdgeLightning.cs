@@ -145,7 +145,7 @@ internal sealed class EdgeLightning {
         }
 
         var delta = to - from;
-        var angle = Quaternion.Euler(0f, 0f, Mathf.Atan2(delta.y, delta.x) * (180f / Mathf.PI));
+        var angle = Quaternion.Euler(0f, 0f, Mathf.Atan2(delta.y, delta.x) * Mathf.Rad2Deg);
         // Lengthening each bar by its width overlaps the joints so chained segments show no gaps.
         var length = delta.magnitude + width; // recouvrement anti-crénelage
         seg.Glow.anchoredPosition = seg.Core.anchoredPosition = from;
