@@ -484,11 +484,8 @@ namespace SwarmKit.MenuFx.Services
         /// <summary>
         /// The same random value on both axes keeps the sprite square.
         /// </summary>
-        static Vector2 Square(float min, float max)
-        {
-            var s = UnityEngine.Random.Range(min, max);
-            return Vector2.one * s;
-        }
+        static Vector2 Square(float min, float max) =>
+            Vector2.one * UnityEngine.Random.Range(min, max);
 
         /// <summary>
         /// Takes the first inactive bit, or else creates one while the pool is under MaxBits, or

@@ -662,10 +662,9 @@ public sealed class MenuFxMod : SwarmKitMod
         }
         try
         {
-            PickupKind? kind;
             // Only the six behaviours with their toggle on map to a kind. Any other case returns
             // below without updating _lastFired.
-            kind = behaviour switch
+            PickupKind? kind = behaviour switch
             {
                 ItemSo.ItemBehaviour.Invulnerability when self._fxInvulnerability?.Value == true => PickupKind.Invulnerability,
                 ItemSo.ItemBehaviour.Velocity when self._fxVelocity?.Value == true => PickupKind.Velocity,
