@@ -44,9 +44,9 @@ internal static class CardRarity
         }
 
         // Glitch entries always come after every level-up entry, whatever their place on screen.
-        foreach (var _ in cards.GetComponentsInChildren<GlitchElement>(false))
+        foreach (var glitch in cards.GetComponentsInChildren<GlitchElement>(false))
         {
-            if (_ is null || !_.gameObject.activeInHierarchy) continue;
+            if (glitch is null || !glitch.gameObject.activeInHierarchy) continue;
             // Le glitch n'a pas de rareté.
             list.Add(null);
         }

@@ -83,15 +83,15 @@ internal static class FxSprites
                     signed = (dx * (p.y - y[s]) - dy * (p.x - x[s])) / MathF.Sqrt(dd);
                 }
                 // Floored, so the zero width at the tip cannot divide by zero.
-                float half2 = Half(alongCut, half) + 0.0001f;
-                float r = d / half2;
+                float localHalf = Half(alongCut, half) + 0.0001f;
+                float r = d / localHalf;
                 // An r below 1 is inside the feather; from 1 to 1.25, aa falls linearly from 1 to
                 // 0 and keeps the largest value over all feathers. For example, r = 1.125 gives aa
                 // = 0.5, and outside every feather that leaves alpha 0.3 × 0.25 = 0.075.
                 aa = Math.Max(aa, r < 1f ? 1f : (1.25f - r) / 0.25f);
                 // Where feathers overlap, a later one in the list overwrites best and side, so it
                 // is the one drawn on top.
-                if (r < 1f) { covered = true; best = r; side = signed / half2; }
+                if (r < 1f) { covered = true; best = r; side = signed / localHalf; }
             }
             // Outside every feather only a faint fringe remains close to a stroke.
             if (!covered)
@@ -151,7 +151,7 @@ internal static class FxSprites
     internal static float Clamp01(float v) => Math.Clamp(v, 0f, 1f);
 
     /// <summary>Signed distance of p from the line through u and v, positive on its left.</summary>
-    internal static float Below(Vector2 p, Vector2 u, Vector2 v)
+    internal static float LeftOf(Vector2 p, Vector2 u, Vector2 v)
         => ((v.x - u.x) * (p.y - u.y) - (v.y - u.y) * (p.x - u.x)) / (v - u).magnitude;
 
     /// <summary>A flame: a round cap at the back, tapering to a point in front.</summary>
@@ -239,9 +239,9 @@ internal static class FxSprites
             var a = new Vector2(-28f, -20f);
             var b = new Vector2(28f, -27f);
             var c = new Vector2(5f, 29f);
-            // The vertices run counter-clockwise, so Below is positive inside for all three edges
+            // The vertices run counter-clockwise, so LeftOf is positive inside for all three edges
             // and their minimum is the distance in from the nearest edge.
-            float e = Mathf.Min(Below(p, a, b), Mathf.Min(Below(p, b, c), Below(p, c, a)));
+            float e = Mathf.Min(LeftOf(p, a, b), Mathf.Min(LeftOf(p, b, c), LeftOf(p, c, a)));
             // This leaves a one-unit soft edge outside, where alpha climbs from 0 at e = -1 to
             // full at e = 0.
             if (e < -1f) return null;

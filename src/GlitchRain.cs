@@ -87,7 +87,7 @@ internal sealed class GlitchRain
         // No root is built and no state changes, so a rain that is already falling carries on.
         if (settings.PerSecond <= 0f || settings.Seconds <= 0f) return "désactivée";
         var root = Root();
-        var capture = OrbBurst.Place(root.transform, cards);
+        var place = OrbBurst.Place(root.transform, cards);
         _area = root.GetComponent<RectTransform>().rect.size;
         // A rect that has not been laid out yet reads as tiny. The fallback size then sets the
         // spawn slots and the bottom edge.
@@ -97,7 +97,7 @@ internal sealed class GlitchRain
         // Starts the debt at 0.3 s worth of columns: at 10 per second, the first Tick spawns three
         // at once.
         _carry = settings.PerSecond * 0.3f;
-        return capture;
+        return place;
     }
 
     internal void Tick()

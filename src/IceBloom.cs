@@ -103,13 +103,13 @@ internal sealed class IceBloom
         foreach (var needle in _needles) { needle.Glow.gameObject.SetActive(false); needle.Core.gameObject.SetActive(false); }
         _used = 0;
         // One arm, built along +x: ten straight segments thinning outward.
-        var inward = new List<(Vector2 from, Vector2 end, float width, float dist)>();
+        var arm = new List<(Vector2 from, Vector2 end, float width, float dist)>();
         // The width thins from 12 to 4 px along the arm.
         var step = reach / 10f;
         for (var i = 0; i < 10; i++)
         {
             var d = i * step;
-            inward.Add((new Vector2(d, 0f), new Vector2(d + step, 0f), Mathf.Lerp(12f, 4f, i / 9f), d));
+            arm.Add((new Vector2(d, 0f), new Vector2(d + step, 0f), Mathf.Lerp(12f, 4f, i / 9f), d));
             // The first segment never forks, and each later one skips its fork one time in five.
             if (i == 0 || Random.value > 0.8f) continue;
             // Most segments past the first sprout a thinner side fork at 60 degrees,
@@ -117,21 +117,21 @@ internal sealed class IceBloom
             var fork = (reach - d) * Random.Range(0.25f, 0.45f) * (i == 1 ? Fade : 1f);
             var dir = new Vector2(Mathf.Cos(Mathf.PI / 3f), Mathf.Sin(Mathf.PI / 3f));
             var from = new Vector2(d, 0f);
-            inward.Add((from, from + dir * fork, Mathf.Lerp(7f, 3f, i / 9f), d));
+            arm.Add((from, from + dir * fork, Mathf.Lerp(7f, 3f, i / 9f), d));
             // Long forks often grow a small branch of their own from their middle.
             if (fork > 150f && Random.value < Fade)
             {
                 var end = from + dir * fork * 0.5f;
                 // Runs parallel to the arm from the fork's midpoint, and starts growing once the
                 // fork's first half is revealed.
-                inward.Add((end, end + Vector2.right * fork * 0.35f, 3f, d + fork * 0.5f));
+                arm.Add((end, end + Vector2.right * fork * 0.35f, 3f, d + fork * 0.5f));
             }
         }
         var last = 0f;
         for (var a = 0; a < 6; a++)
         {
             var rot = Quaternion.Euler(0, 0, a * 60f);
-            foreach (var (from, end, width, start) in inward)
+            foreach (var (from, end, width, start) in arm)
             {
                 var f = rot * from;
                 var e = rot * end;

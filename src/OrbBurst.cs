@@ -32,7 +32,7 @@ internal sealed class OrbBurst
     /// <summary>One emitter of the fountain: its offset from the centre (used for both its
     /// position and its tilt), its row (start delay in steps), the chest tier needed to
     /// enable it, and its colour family.</summary>
-    private static readonly (float Angle, int Row, int Tier, FountainKind Kind)[] FountainSlots =
+    private static readonly (float Offset, int Row, int Tier, FountainKind Kind)[] FountainSlots =
     [
         (0, 0, 1, FountainKind.Normal),
         (-1, 1, 2, FountainKind.Normal), ( 1, 1, 2, FountainKind.Normal),
@@ -314,7 +314,7 @@ internal sealed class OrbBurst
         var speed = Mathf.Max(100, _settings.FountainSpeed) * Random.Range(.75f, 1.15f);
         // 90° is straight up, and each slot leans by its offset times FountainTilt, so side slots
         // point outward: offset -2 with a tilt of 10 gives 110°, leaning left.
-        var deg = (90f - slot.Angle * _settings.FountainTilt + Random.Range(-1f, 1f) * _settings.FountainSpread) * Mathf.Deg2Rad;
+        var deg = (90f - slot.Offset * _settings.FountainTilt + Random.Range(-1f, 1f) * _settings.FountainSpread) * Mathf.Deg2Rad;
         orb.Velocity = new Vector2(Mathf.Cos(deg), Mathf.Sin(deg)) * speed;
         orb.Drag = 0;                                       // no drag : a plain ballistic arc
         orb.Gravity = FountainGravity;
@@ -332,7 +332,7 @@ internal sealed class OrbBurst
         // Horizontal position is the slot offset times FountainSpacing times the area width, with
         // ±15 of jitter; the vertical start is one chest size below the lower edge, measured from
         // the area's centre.
-        orb.Rect.anchoredPosition = new(slot.Angle * _settings.FountainSpacing * _area.x + Random.Range(-15f, 15f), -_area.y / 2 - orb.Size);
+        orb.Rect.anchoredPosition = new(slot.Offset * _settings.FountainSpacing * _area.x + Random.Range(-15f, 15f), -_area.y / 2 - orb.Size);
         // The flight time of a ballistic arc, 2·vy/g, so the chest is hidden as it falls back to
         // the height it was launched from.
         orb.Life = 2 * orb.Velocity.y / FountainGravity;    // back down to its launch height
