@@ -87,7 +87,7 @@ internal static class ChestSprites
     internal static void Warm()
     {
         Pansun();
-        foreach (GearSo.Rarity rarity in System.Enum.GetValues<GearSo.Rarity>())
+        foreach (GearSo.Rarity rarity in Enum.GetValues<GearSo.Rarity>())
             CubeSprite.Of(CardRarity.ColorOf(rarity));
         CubeSprite.Of(CubeSprite.Default);
     }

@@ -555,7 +555,7 @@ public sealed class MenuFxMod : SwarmKitMod
     /// Chest widget from the last "coffre" opening. OnModUpdate treats it as an open menu while it
     /// is active, and Opened reads its tier.
     /// </summary>
-    private Il2CppContent.UI.Widgets.Chest.Scripts.ChestWidget? _chest;
+    private ChestWidget? _chest;
 
     /// <summary>
     /// Runs at each run start: re-arms the test victory, clears pickup effects left from the
@@ -612,7 +612,7 @@ public sealed class MenuFxMod : SwarmKitMod
             // 1.
             if (menu == "coffre")
             {
-                self._chest = root.GetComponent<Il2CppContent.UI.Widgets.Chest.Scripts.ChestWidget>();
+                self._chest = root.GetComponent<ChestWidget>();
             }
             // Chest particle systems are not scaled. Other menus track theirs with the current
             // factor.
