@@ -20,11 +20,11 @@ using Object = UnityEngine.Object;
 
 namespace SwarmKit.MenuFx.Services;
 
-/// <summary>The firework show for a victory, made only of <c>Image</c> particles. ``Launch``
+/// <summary>The firework show for a victory, made only of <c>Image</c> particles. <c>Launch</c>
 /// shoots a bright rocket up from the bottom of the screen that leaves a short trail and, at
 /// the top of its climb, explodes in a sheet of green, teal and white sparks with a brief
 /// bright wash behind them. Owns its own root under the overlay Canvas and tears it down in
-/// ``Shutdown``.</summary>
+/// <c>Shutdown</c>.</summary>
 internal sealed class Fireworks
 {
     /// <summary>
@@ -226,7 +226,7 @@ internal sealed class Fireworks
 
             if (p.Rocket)
             {
-                // The trail is a by-product of ascending; ``velocity.y <= 0`` is the apex.
+                // The trail is a by-product of ascending; `velocity.y <= 0` is the apex.
                 Emit(FxSprites.Disc(), new Color(1f, 0.92f, 0.7f), pos + UnityEngine.Random.insideUnitCircle * 4f,
                     UnityEngine.Random.insideUnitCircle * 30f, UnityEngine.Random.Range(9f, 16f),
                     UnityEngine.Random.Range(0.3f, 0.55f), gravity: 200f);

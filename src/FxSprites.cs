@@ -18,7 +18,7 @@ namespace SwarmKit.MenuFx.Services;
 /// first use, and cached for the rest of the session.</summary>
 internal static class FxSprites
 {
-    /// <summary>The wing's hinge, in the unit frame ``Wing`` is drawn in.</summary>
+    /// <summary>The wing's hinge, in the unit frame <c>Wing</c> is drawn in.</summary>
     internal static readonly Vector2 WingRoot = new(0.72f, 0f);
 
     /// <summary>Three feather centrelines as control points in the unit canvas, y pointing
@@ -136,7 +136,7 @@ internal static class FxSprites
 
     /// <summary>Half width along the feather's own arc: full up to a fifth, a straight taper to
     /// 70 per cent at three fifths, then a falloff to nothing at the tip. The base is clamped
-    /// at zero before it is raised so ``Pow`` never sees a negative.</summary>
+    /// at zero before it is raised so <c>Pow</c> never sees a negative.</summary>
     internal static float Half(float t, float width)
     {
         const float peak = 0.2f, taper = 0.4f, tipWidth = 0.7f;
@@ -229,7 +229,7 @@ internal static class FxSprites
         }, 64);
     }
 
-    /// <summary>The soft disc ``OrbBurst`` draws, shared.</summary>
+    /// <summary>The soft disc <c>OrbBurst</c> draws, shared.</summary>
     internal static Sprite Disc() => _disc ??= OrbBurst.SoftDisc();
 
     internal static Sprite Shard()
